@@ -21,7 +21,6 @@ using selmcrmi.DataStructure;
 using selmcrmi.DbStructure;
 using selmcrmi;
 using selmcrmi.Performance;
-using GenericLogger;
 
 namespace SQLCollector
 {
