@@ -1008,6 +1008,10 @@ namespace SQLCollector
                                 someIndex++;
                                 EventsProcessed++;
                             }
+                            else
+                            {
+                                EventsIgnored++;
+                            }
 
                             if (this.StopScanning)
                             {
@@ -1051,6 +1055,7 @@ namespace SQLCollector
                             // The whole rowset is handed on without waiting. Rows are not reused
                             // after this, because each packet fetches a new rowset.
                             LogicProcessor.ProcessEventsAsync(cont);
+                            UpdateMonitorStatistics((int)this.EventsProcessed, (int)this.EventsIgnored);
 
                         }
 
