@@ -109,7 +109,7 @@ namespace DLibCommon.Row
 
     public class DRow
     {
-        private readonly List<KeyValuePair<string, byte[]>> values = new List<KeyValuePair<string, byte[]>>();
+        private readonly Dictionary<string, byte[]> values = new Dictionary<string, byte[]>();
 
         public DRow(IDTable table)
         {
@@ -125,8 +125,7 @@ namespace DLibCommon.Row
 
         public void SetValue(string column, byte[] value)
         {
-            values.RemoveAll(v => v.Key == column);
-            values.Add(new KeyValuePair<string, byte[]>(column, value));
+            values[column] = value;
         }
 
         /// <summary>The row as column=value pairs, each value decoded by its column's type.</summary>

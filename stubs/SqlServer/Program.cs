@@ -112,23 +112,21 @@ namespace SqlServerStandIn
         private static void Send(Stream stream, byte[] message)
         {
             byte packetId = 1;
-            for (int offset = 0; offset < message.Length || offset == 0; offset += PacketSize - 8)
+            int offset = 0;
+            do
             {
                 int length = Math.Min(PacketSize - 8, message.Length - offset);
-                bool last = offset + length >= message.Length;
                 byte[] packet = new byte[8 + length];
                 packet[0] = TabularResult;
-                packet[1] = (byte)(last ? 0x01 : 0x00);
+                packet[1] = (byte)(offset + length == message.Length ? 0x01 : 0x00);
                 packet[2] = (byte)(packet.Length >> 8);
                 packet[3] = (byte)packet.Length;
                 packet[6] = packetId++;
                 Buffer.BlockCopy(message, offset, packet, 8, length);
                 stream.Write(packet, 0, packet.Length);
-                if (last)
-                {
-                    break;
-                }
+                offset += length;
             }
+            while (offset < message.Length);
         }
 
         /// <summary>VERSION, ENCRYPTION (not supported), INSTOPT and MARS (off).</summary>
