@@ -82,7 +82,7 @@ namespace CollectorTests
             Append("EventClass=Audit Login\tDatabaseID=2\tLoginName=sa\tLoginSid=" + Sid + "\tStartTime=2026-12-01 10:30:00",
                 "EventClass=SQL:BatchCompleted\tDatabaseID=1\tLoginSid=0x01AB\tTextData=select 1");
 
-            Stop();
+            Stop("MessagesCount=2, MessagesRejected=0");
 
             string[] rows = Rows();
             Assert.Equal(2, rows.Length);
@@ -96,7 +96,6 @@ namespace CollectorTests
             Assert.Contains("login sid=0x01AB", rows[1]);
             Assert.Contains("text data=select 1", rows[1]);
             Assert.Contains("database name=master", rows[1]);
-            Assert.Contains("MessagesCount=2, MessagesRejected=0", output.ToString());
             Assert.Contains("ScannedMessages=2", output.ToString());
             Assert.True(engine.TraceServerReader.IsClosed);
         }
@@ -110,10 +109,9 @@ namespace CollectorTests
             Scan(server);
             Append("EventClass=SQL:BatchCompleted\tDatabaseID=1", "EventClass=Audit Logout\tDatabaseID=1\tLoginName=sa");
 
-            Stop();
+            Stop("MessagesCount=1, MessagesRejected=1");
 
             Assert.Contains("event class=Audit Logout", Rows().Single());
-            Assert.Contains("MessagesCount=1, MessagesRejected=1", output.ToString());
         }
 
         [Fact]
@@ -130,13 +128,12 @@ namespace CollectorTests
             File.AppendAllText(Path.Combine(sqlServer.DataFolder, "databases.txt"), "Archive\n");
             Append("EventClass=Object:Created\tObjectType=2\tDatabaseID=1", "EventClass=SQL:BatchCompleted\tDatabaseID=4");
 
-            Stop();
+            Stop("MessagesCount=2, MessagesRejected=2");
 
             string[] rows = Rows();
             Assert.Equal(2, rows.Length);
             Assert.Contains("database name=HR", rows[0]);
             Assert.Contains("database name=Archive", rows[1]);
-            Assert.Contains("MessagesCount=2, MessagesRejected=2", output.ToString());
         }
 
         [Fact]
@@ -204,10 +201,11 @@ namespace CollectorTests
             Thread.Sleep(1500);
         }
 
-        private void Stop()
+        /// <summary>Stops the scan and waits for its statistics and rows.</summary>
+        private void Stop(string statistics)
         {
             collector.ProcessData("StopScan", null, false, "test", false);
-            WaitFor("monitor MachineStats");
+            WaitFor(statistics);
             Thread.Sleep(500);
         }
 
