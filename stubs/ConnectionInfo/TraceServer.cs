@@ -48,7 +48,6 @@ namespace Microsoft.SqlServer.Management.Trace
             FileStream stream = new FileStream(traceFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
             stream.Seek(0, SeekOrigin.End);
             trace = new StreamReader(stream);
-            values = new object[names.Count];
         }
 
         /// <summary>Waits for the next event; false once the trace is paused, stopped or closed.</summary>
@@ -64,11 +63,13 @@ namespace Microsoft.SqlServer.Management.Trace
                         if (c != '\n')
                         {
                             pending.Append((char)c);
+                            continue;
                         }
-                        else if (pending.ToString().Trim().Length > 0)
+                        string line = pending.ToString().TrimEnd('\r');
+                        pending.Length = 0;
+                        if (line.Trim().Length > 0)
                         {
-                            Parse(pending.ToString().TrimEnd('\r'));
-                            pending.Length = 0;
+                            Parse(line);
                             return true;
                         }
                     }

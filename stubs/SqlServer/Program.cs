@@ -228,11 +228,12 @@ namespace SqlServerStandIn
             long rows = 0;
             for (int i = 0; i < names.Length; i++)
             {
-                if (names[i].Trim().Length > 0)
+                string name = names[i].Trim();
+                if (name.Length > 0)
                 {
                     w.Write((byte)0xD1);
-                    w.Write((ushort)(2 * names[i].Trim().Length));
-                    w.Write(Encoding.Unicode.GetBytes(names[i].Trim()));
+                    w.Write((ushort)(2 * name.Length));
+                    w.Write(Encoding.Unicode.GetBytes(name));
                     w.Write((short)(i + 1));
                     rows++;
                 }
