@@ -805,8 +805,9 @@ namespace SQLCollector
                                 cRow.SetValue("importance", ByteConverter.ToByteArray((Int32)ImportanceLevel.Undefined));
                                 // Shifts DayOfWeek so Monday is 0 and Sunday is 6 before indexing
                                 // the encoder by day and hour. For example, Sunday (0) gives (0 +
-                                // 6) % 7 = 6 and Monday (1) gives 0.
-                                cRow.SetValue("in work hours", ByteConverter.ToByteArray((this.notEncoder[(((int)dtNow.DayOfWeek) + 6) % 7, dtNow.Hour])? 1 : 0));
+                                // 6) % 7 = 6 and Monday (1) gives 0. Before any settings have built
+                                // the encoder, the event counts as outside work hours.
+                                cRow.SetValue("in work hours", ByteConverter.ToByteArray((this.notEncoder != null && this.notEncoder[(((int)dtNow.DayOfWeek) + 6) % 7, dtNow.Hour])? 1 : 0));
                                 cRow.SetValue("event id", ByteConverter.ToByteArray(-1));
                                 cRow.SetValue("log name", ByteConverter.ToByteArray(String.Empty));
 
@@ -1024,10 +1025,9 @@ namespace SQLCollector
 							}
 
                             // Leaving here does not advance the reader, so the outer loop's Read
-                            // below moves to the next event. The modulo test is also true while
-                            // someIndex sits on a multiple of 500, including 0, so the inner loop
-                            // leaves after each event until a row is kept.
-                            if (someIndex % RowsInAPacket == 0 || this.StopScanning)
+                            // below moves to the next event. The packet is full only when the row
+                            // just kept brings someIndex to a multiple of 500.
+                            if ((addThisRow && someIndex % RowsInAPacket == 0) || this.StopScanning)
                             {
                                 break;
                             }

@@ -112,6 +112,22 @@ namespace CollectorTests
             Stop("MessagesCount=1, MessagesRejected=1");
 
             Assert.Contains("event class=Audit Logout", Rows().Single());
+            // A filtered event hands on no packet: the statistics come once, with the kept row.
+            Assert.Single(output.ToString().Split('\n'), line => line.StartsWith("monitor ServerMessageInfo"));
+        }
+
+        [Fact]
+        public void ScanWhoseSettingsCannotBeReadStillKeepsEvents()
+        {
+            SQLEngine engine = new SQLEngine(collector);
+            engine.SqlOrder = new SQLOrder { sqlServer = Name, esmInstanceID = "test", scanAllEvents = true, useSQLAuthentication = true, userName = "sa", password = "secret" };
+            new Thread(engine.StartSQLScan).Start();
+            WaitFor("scan started on server " + Name);
+            Append("EventClass=Audit Login\tDatabaseID=1");
+
+            Stop("MessagesCount=1, MessagesRejected=0");
+
+            Assert.Contains("in work hours=0", Rows().Single());
         }
 
         [Fact]
