@@ -94,9 +94,9 @@ namespace SQLCollector
                     continue;
                 }
 
-                // Takes the first file in the first matching folder; directory order is not
+                // Takes the named dll in the first matching folder; directory order is not
                 // guaranteed, so with several builds of one major version the choice is arbitrary.
-                return subDir.GetFiles()[0];
+                return subDir.GetFiles(assemblyName + ".dll")[0];
             }
             return null;
         }

@@ -230,6 +230,7 @@ namespace SQLCollector
         /// </summary>
         public bool InitMapings ()
         {
+            XmlReader colReader = null;
             try
             {
                 this.ExtendedMappings = new Hashtable ();
@@ -239,7 +240,7 @@ namespace SQLCollector
                 int stopDepth = 0;
 
                 XmlReader reader = null;
-                XmlReader colReader = XmlReader.Create(this.Configuration.DataFolder + "\\" +  SqlColsFileName);
+                colReader = XmlReader.Create(this.Configuration.DataFolder + "\\" +  SqlColsFileName);
                 LANDETROLog.LogInfo("Start reading the mappings file..");
                 while(colReader.ReadToFollowing("Columns"))
                 {
@@ -258,6 +259,7 @@ namespace SQLCollector
                 {
                     // found a field element!!!
                     SQLAuditColumns col = new SQLAuditColumns();
+                    value = String.Empty;
 
                     if (reader.GetAttribute("id") != null)
                     {
@@ -279,14 +281,14 @@ namespace SQLCollector
                                 if (reader.Name.ToUpperInvariant() == "FieldName".ToUpperInvariant())
                                 {
                                     // ReadElementContentAsString already moves past the end tag,
-                                    // so the Read() at the loop's bottom can skip a sibling
-                                    // element.
+                                    // so the Read() at the loop's bottom is skipped.
                                     value = reader.ReadElementContentAsString();
                                     col.FullColumnName = value.ToLowerInvariant();
                                     // Example: "Login Name" gives FullColumnName "login name",
                                     // ColumnName "loginname" and key "LOGINNAME".
                                     col.ColumnName = col.FullColumnName.Replace(" ", String.Empty);
                                     value = col.ColumnName.ToUpperInvariant();
+                                    continue;
                                 }
                                 else if (reader.Name.ToUpperInvariant() == "IsExtended".ToUpperInvariant())
                                 {
@@ -299,10 +301,8 @@ namespace SQLCollector
                             reader.Read();
                         }
                         while (reader.Depth > stopDepth && !reader.EOF);
-                        // reader has moved past the Column start tag by now, so the id logged here
-                        // is usually not this column's id.
                         LANDETROLog.LogInfo("Reading value {0}, id {1}, db name: {2}, db id {3}",
-                            value, reader.GetAttribute("id"), col.ColumnName, col.DatabaseId);                        
+                            value, col.Id, col.ColumnName, col.DatabaseId);                        
                         
                         // append to the list
                         if (value.Length > 0)
@@ -315,14 +315,14 @@ namespace SQLCollector
                     } // endif element name is Field..
 
                 } // end reading columns
-                // Not reached when an exception is thrown, so the readers and the file handle stay
-                // open on failure.
+                // On an exception the catch closes the file instead.
                 reader.Close();
                 colReader.Close();
             }
             catch (Exception ex)
             {
                 LANDETROLog.LogError("Unexpected error init the mapings {0}; plugin won't initialize", ex.Message);
+                if (colReader != null) colReader.Close();
                 return false;
             }
 

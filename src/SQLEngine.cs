@@ -86,15 +86,14 @@ namespace SQLCollector
 			monMessage.Machine = 
 				(this.SqlOrder != null) ? this.SqlOrder.sqlServer : "N/A" ;
 			// Ids containing "IDS_" are resource keys. Any other text, such as exception messages,
-			// is used as the format string itself. A brace in that text makes Format throw, and
-			// the catch below drops the notification.
+			// is used as the format string itself, its braces escaped so that it reads as written.
 			if (messageID.Contains("IDS_"))
 			{
                 msg = this.Collector.ResStrings.GetString(messageID);
 			}
 			else
 			{
-				msg = messageID;
+				msg = messageID.Replace("{", "{{").Replace("}", "}}");
 			}
 
 			try
@@ -246,6 +245,7 @@ namespace SQLCollector
         /// </summary>
         private void FillExistingDatabases()
         {
+            SqlConnection connInfo = null;
             try
             {
 				LANDETROLog.LogInfo("Getting remote info...");
@@ -260,7 +260,7 @@ namespace SQLCollector
                     sqlGetDBInfo.Password = this.SqlOrder.password;
                 }
 
-                SqlConnection connInfo = new SqlConnection(sqlGetDBInfo.ConnectionString);
+                connInfo = new SqlConnection(sqlGetDBInfo.ConnectionString);
                 connInfo.Open();
                 SqlCommand object_cmd = new SqlCommand("SELECT * FROM sysdatabases", connInfo);
                 SqlDataReader object_reader = object_cmd.ExecuteReader();
@@ -364,6 +364,7 @@ namespace SQLCollector
                 (err2.InnerException != null) ? err2.InnerException.Message : String.Empty);
 
                 SendToMonitor("IDS_SQL_CRITICAL_ERROR_ENCOUNTERED", MessageType.Error, err2.Message);
+                if (connInfo != null) connInfo.Close();
             }
         }
 

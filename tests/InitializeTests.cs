@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using CollectorProtocols.DataObjects;
 using selmcrmi;
@@ -40,9 +39,6 @@ namespace CollectorTests
             }
             finally
             {
-                // A failed load leaves the file open until its reader is finalized.
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
                 File.WriteAllText(file, shipped);
             }
         }
