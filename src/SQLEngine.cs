@@ -52,7 +52,7 @@ namespace SQLCollector
 		private DateTime lastCRMIChange = DateTime.Now;
 
 		private string sqlAuditLogName = "SQL Server";
-        private NormalOpTimeEncoder notEncoder = null;
+        private NormalOpTimeEncoder normalOpTimeEncoder = null;
 		#endregion
 
 		#region Public Functions
@@ -245,24 +245,24 @@ namespace SQLCollector
         /// </summary>
         private void FillExistingDatabases()
         {
-            SqlConnection connInfo = null;
+            SqlConnection connection = null;
             try
             {
 				LANDETROLog.LogInfo("Getting remote info...");
 
-                SqlConnectionStringBuilder sqlGetDBInfo = new SqlConnectionStringBuilder();
-                sqlGetDBInfo.IntegratedSecurity = !this.SqlOrder.useSQLAuthentication;
-                sqlGetDBInfo.DataSource = this.SqlOrder.sqlServer;
+                SqlConnectionStringBuilder connectionBuilder = new SqlConnectionStringBuilder();
+                connectionBuilder.IntegratedSecurity = !this.SqlOrder.useSQLAuthentication;
+                connectionBuilder.DataSource = this.SqlOrder.sqlServer;
 
                 if(this.SqlOrder.useSQLAuthentication)
                 {
-                    sqlGetDBInfo.UserID = this.SqlOrder.userName;
-                    sqlGetDBInfo.Password = this.SqlOrder.password;
+                    connectionBuilder.UserID = this.SqlOrder.userName;
+                    connectionBuilder.Password = this.SqlOrder.password;
                 }
 
-                connInfo = new SqlConnection(sqlGetDBInfo.ConnectionString);
-                connInfo.Open();
-                SqlCommand object_cmd = new SqlCommand("SELECT * FROM sysdatabases", connInfo);
+                connection = new SqlConnection(connectionBuilder.ConnectionString);
+                connection.Open();
+                SqlCommand object_cmd = new SqlCommand("SELECT * FROM sysdatabases", connection);
                 SqlDataReader object_reader = object_cmd.ExecuteReader();
 
                 if (this.existingDatbases == null)
@@ -318,7 +318,7 @@ namespace SQLCollector
 				LANDETROLog.LogInfo("Remote info retrieved");
 
 				// add here the database to be processed
-				connInfo.Close();
+				connection.Close();
                 lock (this)
                 {
                     if (this.SqlOrder.scanDatabaseEvents)
@@ -353,18 +353,18 @@ namespace SQLCollector
 					}
                 }
             }
-            catch (Exception err2)
+            catch (Exception err)
             {
                 LANDETROLog.LogInfo("Process private memory level: {0}, virtual memory level: {1}",
                    Process.GetCurrentProcess().PrivateMemorySize64.ToString(),
                    Process.GetCurrentProcess().VirtualMemorySize64.ToString());
 
                 LANDETROLog.LogError("Error getting remote information {0}, {1}",
-                err2.Message,
-                (err2.InnerException != null) ? err2.InnerException.Message : String.Empty);
+                err.Message,
+                (err.InnerException != null) ? err.InnerException.Message : String.Empty);
 
-                SendToMonitor("IDS_SQL_CRITICAL_ERROR_ENCOUNTERED", MessageType.Error, err2.Message);
-                if (connInfo != null) connInfo.Close();
+                SendToMonitor("IDS_SQL_CRITICAL_ERROR_ENCOUNTERED", MessageType.Error, err.Message);
+                if (connection != null) connection.Close();
             }
         }
 
@@ -392,7 +392,7 @@ namespace SQLCollector
                         {
 							// The encoder is built only when the server and its group are enabled.
 							// Event rows index it by day and hour.
-							notEncoder = new NormalOpTimeEncoder(groupInfo.NormalOperationTime);
+							normalOpTimeEncoder = new NormalOpTimeEncoder(groupInfo.NormalOperationTime);
 
 							this.SqlOrder.archiveOnly =
 								serverInfo.InheritProcessing ? groupInfo.ArchiveAll : serverInfo.ArchiveAll;
@@ -594,7 +594,7 @@ namespace SQLCollector
 			String databaseName;
 			StringBuilder sb = new StringBuilder();
 
-			int someIndex = 0;
+			int rowsKept = 0;
 
 			ArrayList sqlColumnsList = new ArrayList();
 
@@ -685,9 +685,9 @@ namespace SQLCollector
 
                     do
                     {
-                        List<DRow> cont =
+                        List<DRow> packet =
                             DLibAPI.MainDBaseGetNRows("events", RowsInAPacket);
-                        if (cont == null)
+                        if (packet == null)
                         {
                             LANDETROLog.LogError("Could not create the rowset; stopping processing..");
                             // Thrown only to reach the catch below, which ends this reading round.
@@ -785,11 +785,11 @@ namespace SQLCollector
 
                                 databaseName = String.Empty;
 
-                                // Rows are filled in turn within the packet. someIndex counts kept
+                                // Rows are filled in turn within the packet. rowsKept counts kept
                                 // events and is never reset, so the modulo restarts at slot 0 for
-                                // each new packet. For example, the 501st kept event (someIndex
+                                // each new packet. For example, the 501st kept event (rowsKept
                                 // 500) goes to slot 0 of the second packet.
-                                DRow cRow = cont[someIndex % RowsInAPacket];
+                                DRow cRow = packet[rowsKept % RowsInAPacket];
 
                                 cRow.SetValue("log format", ByteConverter.ToByteArray("sql"));
 
@@ -808,7 +808,7 @@ namespace SQLCollector
                                 // the encoder by day and hour. For example, Sunday (0) gives (0 +
                                 // 6) % 7 = 6 and Monday (1) gives 0. Before any settings have built
                                 // the encoder, the event counts as outside work hours.
-                                cRow.SetValue("in work hours", ByteConverter.ToByteArray((this.notEncoder != null && this.notEncoder[(((int)dtNow.DayOfWeek) + 6) % 7, dtNow.Hour])? 1 : 0));
+                                cRow.SetValue("in work hours", ByteConverter.ToByteArray((this.normalOpTimeEncoder != null && this.normalOpTimeEncoder[(((int)dtNow.DayOfWeek) + 6) % 7, dtNow.Hour])? 1 : 0));
                                 cRow.SetValue("event id", ByteConverter.ToByteArray(-1));
                                 cRow.SetValue("log name", ByteConverter.ToByteArray(String.Empty));
 
@@ -1007,7 +1007,7 @@ namespace SQLCollector
                                     cRow.SetValue(FieldMappings.SanitizeFieldName(((SQLAuditColumns)sqlColumnsList[idxDBName]).FullColumnName),
                                         DLibCommon.ByteConverter.ToByteArray(String.Empty));
                                 }
-                                someIndex++;
+                                rowsKept++;
                                 EventsProcessed++;
                             }
                             else
@@ -1027,8 +1027,8 @@ namespace SQLCollector
 
                             // Leaving here does not advance the reader, so the outer loop's Read
                             // below moves to the next event. The packet is full only when the row
-                            // just kept brings someIndex to a multiple of 500.
-                            if ((addThisRow && someIndex % RowsInAPacket == 0) || this.StopScanning)
+                            // just kept brings rowsKept to a multiple of 500.
+                            if ((addThisRow && rowsKept % RowsInAPacket == 0) || this.StopScanning)
                             {
                                 break;
                             }
@@ -1038,16 +1038,16 @@ namespace SQLCollector
 						} while ((moreEvents = this.TraceServerReader.Read()) == true);
 
                         // Logs roughly every 100 full packets (50000 / 500 rows), and also while
-                        // someIndex is 0.
-                        if (someIndex % 50000 == 0)
+                        // rowsKept is 0.
+                        if (rowsKept % 50000 == 0)
                         {
                             LANDETROLog.LogInfo("Last bunch completed on server {4}: {0}. Read so far {1} events. Process private memory level: {2}, virtual memory level: {3}",
-                            moreEvents, someIndex,
+                            moreEvents, rowsKept,
                             Process.GetCurrentProcess().PrivateMemorySize64.ToString(),
                             Process.GetCurrentProcess().VirtualMemorySize64.ToString(), SqlOrder.sqlServer);
                         }
 
-                        if (cont.Count > 0)
+                        if (packet.Count > 0)
                         {
                             LANDETROLog.LogInfo("Collected another bunch of 100 messages. Process private memory level: {0}, virtual memory level: {1}",
                             Process.GetCurrentProcess().PrivateMemorySize64.ToString(),
@@ -1055,7 +1055,7 @@ namespace SQLCollector
                             
                             // The whole rowset is handed on without waiting. Rows are not reused
                             // after this, because each packet fetches a new rowset.
-                            LogicProcessor.ProcessEventsAsync(cont);
+                            LogicProcessor.ProcessEventsAsync(packet);
                             UpdateMonitorStatistics((int)this.EventsProcessed, (int)this.EventsIgnored);
 
                         }
