@@ -192,11 +192,9 @@ namespace SQLCollector
                 this.ProfilePath = this.Configuration.DataFolder + "\\" + ProfileSettingsFile;
                 this.SecurityProfilePath = this.Configuration.DataFolder + "\\" + SecurityProfileSettingsFile;
                 this.LastCRMIChange = DateTime.Now;
-                this.ResetLogicPluginTime = new DateTime();
                 this.ResetLogicPluginTime = DateTime.Now;
-                // DateTime.MinValue, so the first settings read always counts as a change and
-                // starts the scans.
-                this.LastConfigChange = new DateTime (1, 1, 1);
+                // The first settings read always counts as a change and starts the scans.
+                this.LastConfigChange = DateTime.MinValue;
 
                 // obtain the services provider interface
                 //
@@ -509,9 +507,7 @@ namespace SQLCollector
                                             SQLEngine sqlEngine = new SQLEngine(this);
                                             sqlEngine.SqlOrder = sqlOrder;
 
-                                            ThreadStart threadStarter = new ThreadStart(sqlEngine.StartSQLScan);
-
-                                            Thread thread = new Thread(threadStarter);
+                                            Thread thread = new Thread(sqlEngine.StartSQLScan);
 
                                             // Registered before the thread starts, so a reload
                                             // running at the same time finds the server and does

@@ -609,7 +609,7 @@ namespace SQLCollector
 
 			int dbID;
 
-		    EventsMessagesEncryptionManager encryptEvtMan = EvtManagers.GetEvtEncryptionMgr();
+		    EvtManagers.GetEvtEncryptionMgr();
 
             try
             {

@@ -10,7 +10,7 @@ namespace SQLCollector
         private Object trace = null;
         public TraceServer() : base("Microsoft.SqlServer.ConnectionInfo", "Microsoft.SqlServer.Management.Trace.TraceServer")
         {
-            BaseReflection smoApi = new BaseReflection("Microsoft.SqlServer.Smo");
+            new BaseReflection("Microsoft.SqlServer.Smo");
             trace = this.Instance;
          }
 
