@@ -14,7 +14,7 @@ namespace SQLCollector
         /// <summary>
         /// Major versions tried in this order; the first one with a matching GAC folder wins.
         /// </summary>
-        private string[] sqlServerNativeClientPrimaryVersions = { "9" };
+        private string[] assemblyMajorVersions = { "9" };
 
 
         private Type type;
@@ -104,7 +104,7 @@ namespace SQLCollector
         private Assembly LoadAssembly(string name)
         {
             FileInfo fi = null;
-            foreach (var ver in sqlServerNativeClientPrimaryVersions)
+            foreach (var ver in assemblyMajorVersions)
             {
                 var rgx = new Regex("^" + ver + "\\.");
 

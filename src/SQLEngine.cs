@@ -43,7 +43,7 @@ namespace SQLCollector
 		/// <summary>
 		/// Maps upper-case database name to id, plus 0 to "N/A".
 		/// </summary>
-		private Hashtable existingDatbases = null;
+		private Hashtable existingDatabases = null;
 		/// <summary>
 		/// Maps database id (Int32) to name, guarded by lock(this).
 		/// </summary>
@@ -265,13 +265,13 @@ namespace SQLCollector
                 SqlCommand object_cmd = new SqlCommand("SELECT * FROM sysdatabases", connection);
                 SqlDataReader object_reader = object_cmd.ExecuteReader();
 
-                if (this.existingDatbases == null)
+                if (this.existingDatabases == null)
                 {
-                    this.existingDatbases = new Hashtable();
+                    this.existingDatabases = new Hashtable();
                 }
                 else
                 {
-                    this.existingDatbases.Clear();
+                    this.existingDatabases.Clear();
                 }
                 Object[] fieldValues = new Object[object_reader.FieldCount];
 
@@ -294,8 +294,8 @@ namespace SQLCollector
                 {
                     object_reader.GetValues(fieldValues);
 
-                    //adaug in existingDatbases numele si idul bazei de date
-                    this.existingDatbases.Add(((String)fieldValues[0]).ToUpperInvariant(), (Int32)(Int16)fieldValues[1]);
+                    //adaug in existingDatabases numele si idul bazei de date
+                    this.existingDatabases.Add(((String)fieldValues[0]).ToUpperInvariant(), (Int32)(Int16)fieldValues[1]);
 
                     lock (this)
                     {
@@ -310,9 +310,9 @@ namespace SQLCollector
 
                 // Key 0 is an int among string name keys. It is added on every fill because Clear
                 // removed it.
-                if (!this.existingDatbases.ContainsKey(0))
+                if (!this.existingDatabases.ContainsKey(0))
                 {
-                    this.existingDatbases.Add(0, "N/A");
+                    this.existingDatabases.Add(0, "N/A");
                 }
 
 				LANDETROLog.LogInfo("Remote info retrieved");
@@ -337,15 +337,15 @@ namespace SQLCollector
 
                         foreach (String dbName in this.SqlOrder.databasesToScan)
                         {
-                            //cauta in existingDatbases denumirea db(dbName) si o adauga pe this.databasesToProcess
-                            if (this.existingDatbases.ContainsKey(dbName.ToUpperInvariant()))
+                            //cauta in existingDatabases denumirea db(dbName) si o adauga pe this.databasesToProcess
+                            if (this.existingDatabases.ContainsKey(dbName.ToUpperInvariant()))
                             {
-                                // The value stored is the boxed Int32 id from existingDatbases.
+                                // The value stored is the boxed Int32 id from existingDatabases.
                                 // The scan loop looks it up with a boxed Int32, and Hashtable only
                                 // matches keys of the same type.
-                                this.databasesToProcess.Add(this.existingDatbases[dbName.ToUpperInvariant()], dbName);
+                                this.databasesToProcess.Add(this.existingDatabases[dbName.ToUpperInvariant()], dbName);
 
-                                LANDETROLog.LogInfo("Found databases to be processed {0}, id {1}", dbName, this.existingDatbases[dbName.ToUpperInvariant()]);
+                                LANDETROLog.LogInfo("Found databases to be processed {0}, id {1}", dbName, this.existingDatabases[dbName.ToUpperInvariant()]);
                             }
                         }
 
